@@ -14,7 +14,7 @@ internal class Record { public long offset { get; set; } public int capacity { g
 internal static class Program
 {
     private const string Title = "翻译补丁";
-    private const string PatchedHash = "7d73a58df4ee8c02652fe840e0226a5ffdbcc9fc952d50c4893332cc75ab9423";
+    private const string PatchedHash = "2fbc4943bfee891d68e80da504adbdcac1fe2958e5b9cef64ed66a300e4bd24b";
 
     [STAThread]
     private static void Main()
