@@ -10,9 +10,10 @@ patched=$(grep -o 'PatchedHash = "[0-9a-f]*' src/tools/pictures_patch/BuildPictu
 passed=0 failed=0
 
 check() { if eval "$2"; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1"; fi; }
-fresh() { rm -rf "$scratch/$1"; cp -r stubs/game "$scratch/$1"; game=$scratch/$1; }
+fresh() { cp -r stubs/game "$scratch/$1"; game=$scratch/$1; }
 archive_hash() { sha256sum < "$game/data/picture.lib"; }
-value() { grep -A1 "name=\"$2\"" "$HOME_DIR/.mono/registry/CurrentUser/software/light/$1/values.xml" | grep -q ">$3<"; }
+key() { echo "$HOME_DIR/.mono/registry/CurrentUser/software/light/$1/values.xml"; }
+value() { grep -A1 "name=\"$2\"" "$(key "$1")" | grep -q ">$3<"; }
 install() {  # runs the exe in $game, then clicks the message box's OK; each wait is bounded
   cp "$exe" "$game/"
   HOME=$HOME_DIR mono "$game/pictures_patch.exe" & local pid=$! w=
@@ -29,7 +30,7 @@ check "install backs up the original" '[ "$(sha256sum < "$game/data/picture.lib.
 for title in 群青の空を越えて 孮惵偺嬻傪墇偊偰; do
   check "install writes $title" 'value $title InstallDir "$game/" && value $title MessageSpeed 5 && value $title FontFace "ＭＳ ゴシック" && value $title NewFileIndex -1'
 done
-sed -i '/"MessageSpeed"/{n;s/>5</>9</}' "$HOME_DIR/.mono/registry/CurrentUser/software/light/群青の空を越えて/values.xml"
+sed -i '/"MessageSpeed"/{n;s/>5</>9</}' "$(key 群青の空を越えて)"
 install
 check "second run leaves the patched archive" '[ "$(archive_hash)" = "$patched  -" ]'
 check "second run keeps the user's value" 'value 群青の空を越えて MessageSpeed 9'
