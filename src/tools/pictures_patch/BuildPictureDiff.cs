@@ -85,7 +85,7 @@ internal static class Program
 
     private static string ReadIniValue(string path, string name)
     {
-        foreach (var rawLine in File.ReadAllLines(path, System.Text.Encoding.GetEncoding(932)))
+        foreach (var rawLine in File.ReadAllLines(path, Encoding.GetEncoding(932)))
         {
             var equals = rawLine.IndexOf('=');
             if (equals > 0 && rawLine.Substring(0, equals).Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
@@ -134,7 +134,7 @@ internal static class Program
         using (var stream = File.OpenRead(path))
         {
             var bytes = sha.ComputeHash(stream);
-            var result = new System.Text.StringBuilder(64);
+            var result = new StringBuilder(64);
             foreach (var value in bytes) result.Append(value.ToString("x2"));
             return result.ToString();
         }
